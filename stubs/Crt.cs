@@ -20,12 +20,12 @@ namespace CrtImplementationDetails
 
     internal enum __scrt_native_startup_state { uninitialized }
 
-    // Holds a bl: the GCHandle of the message that a load failure reports.
+    // Holds a gcroot: the GCHandle of the message that a load failure reports.
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct LanguageSupport { }
 
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct bl { }
+    internal struct gcroot { }
 
     internal class ThisModule { }
 
@@ -76,14 +76,14 @@ namespace CrtImplementationDetails
 
 internal partial class Module1
 {
-    internal static bool fa;
-    internal static bool fc;
-    internal static int fd;
-    internal static bool ff;
-    internal static bool fi;
-    internal static unsafe void* hc;
-    internal static unsafe void* hg;
-    internal static ulong hd;
+    internal static bool nativeInitializationFlag;
+    internal static bool defaultDomainInitialized;
+    internal static int initializedDomainCount;
+    internal static bool nativeCrtStarted;
+    internal static bool nativeInitializedInDomain;
+    internal static unsafe void* __onexitbegin_m;
+    internal static unsafe void* __onexitend_m;
+    internal static ulong __exit_list_size_m;
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
     internal static uint __scrt_native_dllmain_reason;
 
@@ -102,12 +102,12 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ke(LanguageSupport* s)
+    internal static unsafe void InitializeModule(LanguageSupport* s)
     {
         if (NeedsInitialization())
         {
             InitializeDefaultAppDomain(s);
-            fc = true;
+            defaultDomainInitialized = true;
         }
         InitializedPerProcess = Progress.Started;
         _initatexit_m();
@@ -119,25 +119,25 @@ internal partial class Module1
         InitializeUninitializer(s);
     }
 
-    internal static unsafe void jq() => DoNothing(null);
+    internal static unsafe void DoNothingInDefaultDomain() => DoNothing(null);
 
-    internal static unsafe void kh() => UninitializeDefaultDomain(null);
+    internal static unsafe void UninitializeInDefaultDomain() => UninitializeDefaultDomain(null);
 
-    internal static bool jm() => true;
+    internal static bool IsDefaultDomain() => true;
 
-    internal static bool jn() => false;
+    internal static bool CanStartNative() => false;
 
-    internal static unsafe void kt(object value) => lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+    internal static unsafe void SetLockHandle(object value) => lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 
-    internal static object ku() => ((GCHandle?)GetLockHandle())?.Target;
+    internal static object GetLockObject() => ((GCHandle?)GetLockHandle())?.Target;
 
-    internal static unsafe void kv()
+    internal static unsafe void FreeLockHandle()
     {
         ((GCHandle)GetLockHandle()).Free();
         lockHandle = null;
     }
 
-    internal static unsafe void _exit_callback() => RunExitList(ref hc, ref hg, ref hd);
+    internal static unsafe void _exit_callback() => RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size_m);
 
     internal static unsafe void _app_exit_callback() => RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
 

@@ -79,16 +79,16 @@ public unsafe class ModuleTests
     {
         Assert.Equal(1, Module1.Initialized);
         Assert.True(Module1.IsLockCreated());
-        Assert.True(Module1.hc != null && Module1.hg == Module1.hc && Module1.hd == 32);
+        Assert.True(Module1.__onexitbegin_m != null && Module1.__onexitend_m == Module1.__onexitbegin_m && Module1.__exit_list_size_m == 32);
         Assert.True(Module1.__onexitbegin_app_domain != null && Module1.__onexitend_app_domain == Module1.__onexitbegin_app_domain);
 
         Module1.DomainUnload(null, EventArgs.Empty);
-        Assert.True(Module1.hc == null && Module1.__onexitbegin_app_domain == null);
+        Assert.True(Module1.__onexitbegin_m == null && Module1.__onexitbegin_app_domain == null);
         Assert.False(Module1.IsLockCreated());
-        Assert.False(Module1.fc);
+        Assert.False(Module1.defaultDomainInitialized);
 
         Module1.DomainUnload(null, EventArgs.Empty);
-        Assert.Equal(0, Module1.fd);
+        Assert.Equal(0, Module1.initializedDomainCount);
         Assert.Equal(0, Module1.lockRefCount);
     }
 }
